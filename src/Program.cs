@@ -447,25 +447,25 @@ namespace GetOncology
                                             udSiteRec.updatedCount = "";
                                             dicSites.Add(udSiteRec.ID, udSiteRec);
                                         }
-                                        //ignore the header and sites that were already included
-
-                                        for (int ikey = 0; ikey < keyList.Count; ikey++)
-                                        {
-                                            if (!dicSites.ContainsKey(keyList[ikey].ToString())) //first, check if its already included 
-                                            {
-                                                udSiteRec.ID = keyList[ikey].ToString();
-                                                udSiteRec.City = fnGetSiteCityOrState(siteTbl.getSite(keyList[ikey].ToString()).Name, nameParts.City);
-                                                udSiteRec.State = fnGetSiteCityOrState(siteTbl.getSite(keyList[ikey].ToString()).Name, nameParts.State);
-                                                udSiteRec.siteStatus = status.Added;
-                                                udSiteRec.lastNew = "";  //data not known for it
-                                                udSiteRec.lastUpdated = "";
-                                                udSiteRec.newCount = "";
-                                                udSiteRec.updatedCount = "";
-                                                //check again (important slip to check everytime because one of sites could be present in table but not in the file)
-                                                if (!dicSites.ContainsKey(udSiteRec.ID)) dicSites.Add(udSiteRec.ID, udSiteRec);
-                                            }
-                                        }
                                     }
+                                }
+                            }
+                            //only after the whole file is read: table sites that it does not name are added
+
+                            for (int ikey = 0; ikey < keyList.Count; ikey++)
+                            {
+                                if (!dicSites.ContainsKey(keyList[ikey].ToString())) //first, check if its already included 
+                                {
+                                    udSiteRec.ID = keyList[ikey].ToString();
+                                    udSiteRec.City = fnGetSiteCityOrState(siteTbl.getSite(keyList[ikey].ToString()).Name, nameParts.City);
+                                    udSiteRec.State = fnGetSiteCityOrState(siteTbl.getSite(keyList[ikey].ToString()).Name, nameParts.State);
+                                    udSiteRec.siteStatus = status.Added;
+                                    udSiteRec.lastNew = "";  //data not known for it
+                                    udSiteRec.lastUpdated = "";
+                                    udSiteRec.newCount = "";
+                                    udSiteRec.updatedCount = "";
+                                    //check again (important slip to check everytime because one of sites could be present in table but not in the file)
+                                    if (!dicSites.ContainsKey(udSiteRec.ID)) dicSites.Add(udSiteRec.ID, udSiteRec);
                                 }
                             }
                             srStream.Close();
