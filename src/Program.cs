@@ -78,7 +78,7 @@ namespace GetOncology
                 {
                     // This falls back to the folder of the running assembly when the configured
                     // folder cannot be created.
-                    logFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(typeof(Program)).CodeBase);
+                    logFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(typeof(Program)).Location);
                     if (!logFolder.EndsWith(@"\")) logFolder += @"\";
                 }
             } 
