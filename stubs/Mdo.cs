@@ -11,10 +11,11 @@ namespace gov.va.medora.mdo
 {
     public class DataSource
     {
+        public string Modality;
         /// <summary>
         /// For the stand-in, the path of the site's abstracts file.
         /// </summary>
-        public string Modality, Source;
+        public string Source;
     }
 
     public class Site
