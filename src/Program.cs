@@ -464,7 +464,7 @@ namespace GetOncology
                                     udSiteRec.lastUpdated = "";
                                     udSiteRec.newCount = "";
                                     udSiteRec.updatedCount = "";
-                                    //check again (important slip to check everytime because one of sites could be present in table but not in the file)
+                                    //check again before adding
                                     if (!dicSites.ContainsKey(udSiteRec.ID)) dicSites.Add(udSiteRec.ID, udSiteRec);
                                 }
                             }

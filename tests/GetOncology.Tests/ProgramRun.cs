@@ -46,7 +46,8 @@ namespace GetOncology.Tests
 
         public string[] Lines(string name) { return Read(name).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries); }
 
-        public string Log { get { return Read("Logs/OncoTraX_Data_Extraction_" + DateTime.Now.ToString("yyMMdd") + ".log"); } }
+        public static string LogName { get { return "OncoTraX_Data_Extraction_" + DateTime.Now.ToString("yyMMdd") + ".log"; } }
+        public string Log { get { return Read("Logs/" + LogName); } }
         public string ReportFile { get { return "Logs/OncoTraX_" + DateTime.Now.ToString("yyMM") + ".log"; } }
 
         /// <summary>

@@ -138,7 +138,7 @@ namespace GetOncology.Tests
                 run.Run();
 
                 Assert.Contains("[ERROR]: Unable to find SiteTable setting in application configuration",
-                    run.Read("OncoTraX_Data_Extraction_" + System.DateTime.Now.ToString("yyMMdd") + ".log"));
+                    run.Read(LogName));
             }
         }
     }
