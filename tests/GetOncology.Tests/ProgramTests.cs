@@ -85,6 +85,10 @@ namespace GetOncology.Tests
                 Assert.Equal("\tSite 600:\tNew - 1 extracted on " + Day(0) + "\tUpdated - 0 extracted on " + Day(0) + "\t(VHA Orlando, FL)", report[2]);
                 Assert.True(File.Exists(Path.Combine(run.Folder, "OncoTraX_Data/600_VHA_Orlando_FL_N_" + FileDay(-1) + "_" + FileDay(-1))));
                 Assert.Equal(new[] { SiteInfoHeader, "600\t" + Day(0) + "\t" + Day(0) + "\tVHA Orlando\tFL" }, run.Lines("SiteInfo.tsv"));
+
+                run.Write("SiteInfo.tsv", SiteInfoHeader);
+                run.Run();
+                Assert.Equal(new[] { SiteInfoHeader, "600\t" + Day(0) + "\t" + Day(0) + "\tVHA Orlando\tFL" }, run.Lines("SiteInfo.tsv"));
             }
         }
 
