@@ -402,9 +402,10 @@ namespace GetOncology
                     //while keeping track of new and unavailable sites with statuses
                     if (File.Exists(siteInfoFile))
                     {
+                        StreamReader srStream = null;
                         try
                         {
-                            StreamReader srStream = new StreamReader(siteInfoFile);
+                            srStream = new StreamReader(siteInfoFile);
                             while (!srStream.EndOfStream)  //make the list based on site info file; include new sites, remove any unwanted; set proper status
                             {
                                 string strLine = srStream.ReadLine();
@@ -472,6 +473,7 @@ namespace GetOncology
                         }
                         catch (Exception ex)
                         {
+                            if (srStream != null) srStream.Close();
                             boolOK = false;
                             errMsg = "Unable to read site info file " + siteInfoFile + ex.ToString();
                             fnLogEntry(logFile, errMsg, entryTypes.Error);
@@ -735,7 +737,7 @@ namespace GetOncology
 
                 string endDate = lastDate.ToShortDateString(); //this could differ when scheduling process instead of manually launching it; particularly it will retrieve data for a week 
                 DateTime endDateTime = DateTime.Today.AddDays(-1);
-                
+                ConnectionApi api = null;
                 try
                 {
                     Site botSite = (Site)(siteTbl.Sites[siteID]);
@@ -749,7 +751,7 @@ namespace GetOncology
                     workUser.SSN = new SocSecNum("123456789");
                     workUser.PermissionString = "ONC RPC BROKER";
 
-                    ConnectionApi api = new ConnectionApi(DataSrc);
+                    api = new ConnectionApi(DataSrc);
                     api.connect();
 
                     UserApi userApi = new UserApi();
@@ -779,15 +781,16 @@ namespace GetOncology
 
                             // A file with the same name is overwritten. A same-day rerun cannot
                             // reach this point because of the "-1" check above.
-                            StreamWriter writerRecs = new StreamWriter(traxFileName); //no end of line, so need to move the file in case of problem
-
-                            for (int irow = 0; irow < records.Text.Count(); irow++)
+                            using (StreamWriter writerRecs = new StreamWriter(traxFileName)) //no end of line, so need to move the file in case of problem
                             {
-                                writerRecs.WriteLine(records.Text[irow]);
-                                Console.WriteLine(records.Text[irow].Length);
+                                for (int irow = 0; irow < records.Text.Count(); irow++)
+                                {
+                                    writerRecs.WriteLine(records.Text[irow]);
+                                    Console.WriteLine(records.Text[irow].Length);
+                                }
+                                writerRecs.Flush();
+                                writerRecs.Close();
                             }
-                            writerRecs.Flush();
-                            writerRecs.Close();
                         }
                         
                         api.disconnect();
@@ -800,6 +803,7 @@ namespace GetOncology
                 }
                 catch (Exception ex)
                 {
+                    if (api != null && api.MdoConnection.IsConnected) api.disconnect();
                     extractResult = "Unable to extract data from site ID " + siteID + " (" + ex.Message + ")";
                     Debug.Print(extractResult);
                 }
