@@ -452,7 +452,6 @@ namespace GetOncology
                                 }
                             }
                             //only after the whole file is read: table sites that it does not name are added
-
                             for (int ikey = 0; ikey < keyList.Count; ikey++)
                             {
                                 if (!dicSites.ContainsKey(keyList[ikey].ToString())) //first, check if its already included 

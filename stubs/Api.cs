@@ -33,14 +33,13 @@ namespace gov.va.medora.mdo.api
     public class UserApi
     {
         /// <summary>
-        /// Signs the user on with the permission and returns the user's ID at the logon site;
+        /// Signs the user on and returns the user's ID at the logon site;
         /// on a connection that isn't connected it signs nobody on and returns "".
         /// </summary>
         public string visit(AbstractConnection cxn, User user, string permission, bool setContext)
         {
             if (!cxn.IsConnected) return "";
             cxn.User = user;
-            if (setContext) cxn.Permission = permission;
             return user.LogonSiteUid;
         }
     }

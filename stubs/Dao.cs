@@ -10,10 +10,9 @@ namespace gov.va.medora.mdo.dao
         public DataSource DataSource;
         public bool IsConnected;
         /// <summary>
-        /// Who is signed on, with which permission; nobody while null.
+        /// Who is signed on; nobody while null.
         /// </summary>
         public User User;
-        public string Permission;
 
         public abstract void connect();
 
@@ -21,7 +20,6 @@ namespace gov.va.medora.mdo.dao
         {
             IsConnected = false;
             User = null;
-            Permission = null;
         }
     }
 }
