@@ -168,7 +168,7 @@ namespace GetOncology
         /// </summary>
         static void fnSaveSiteInfo() //save the site info to designed location (assumes status is set properly, and site info dictionary holds the latest)
         {
-            string lineText; StreamWriter strmSiteInfo;
+            string lineText;
             FileInfo siteInfo = new FileInfo(siteInfoFile);
 
             if (!Directory.Exists(siteInfo.DirectoryName))
@@ -188,14 +188,14 @@ namespace GetOncology
             {
                 try
                 {
-                    using (StreamWriter _StreamWriter = File.CreateText(siteInfoFile))  //if the file exists, it gets overwritten without warning
+                    using (StreamWriter strmSiteInfo = File.CreateText(siteInfoFile))  //if the file exists, it gets overwritten without warning
                     {
                         try
                         {
                             // fnGetSites skips the row whose first column is "Site_ID", so this
                             // header text must stay as it is.
                             lineText = String.Format("{0}\t{1}\t{2}\t{3}\t{4}", "Site_ID", "Last_New", "Last_Updated", "Site_City", "Site_State");  //headline
-                            _StreamWriter.WriteLine(lineText);
+                            strmSiteInfo.WriteLine(lineText);
 
                             udSite udSitesRec;
                             foreach (KeyValuePair<string, udSite> kvpSite in dicSites)
@@ -206,7 +206,7 @@ namespace GetOncology
                                 if (udSitesRec.siteStatus != status.Removed) //site info may get outdated; keeping the status allows site details to get removed from the file
                                 {
                                     lineText = String.Format("{0}\t{1}\t{2}\t{3}\t{4}", udSitesRec.ID, udSitesRec.lastNew, udSitesRec.lastUpdated, udSitesRec.City, udSitesRec.State);
-                                    _StreamWriter.WriteLine(lineText);
+                                    strmSiteInfo.WriteLine(lineText);
                                 }
                             }
                         }
@@ -219,8 +219,8 @@ namespace GetOncology
                         {
                             try
                             {
-                                _StreamWriter.Flush();
-                                _StreamWriter.Close();
+                                strmSiteInfo.Flush();
+                                strmSiteInfo.Close();
                             }
                             catch (Exception ex)
                             {
