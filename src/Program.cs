@@ -735,7 +735,6 @@ namespace GetOncology
                 DateTime lastDate = DateTime.Today.AddDays(-1);
 
                 string endDate = lastDate.ToShortDateString(); //this could differ when scheduling process instead of manually launching it; particularly it will retrieve data for a week 
-                DateTime endDateTime = DateTime.Today.AddDays(-1);
                 ConnectionApi api = null;
                 try
                 {
