@@ -738,8 +738,8 @@ namespace GetOncology
                 ConnectionApi api = null;
                 try
                 {
-                    Site botSite = (Site)(siteTbl.Sites[siteID]);
-                    DataSource DataSrc = botSite.getDataSourceByModality("HIS");
+                    Site site = (Site)(siteTbl.Sites[siteID]);
+                    DataSource DataSrc = site.getDataSourceByModality("HIS");
 
                     User workUser = new User();
                     workUser.Name = new PersonName("DEPARTMENT OF DEFENSE,USER");
